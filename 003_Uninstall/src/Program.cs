@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.Win32;
+using System.Diagnostics;
+
+namespace Uninstall
+{
+    class Program
+    {
+        static readonly string s_SoftName = "OBDuCAN";
+
+        static string[] SplitExeArgs(string cmdLine)
+        {
+            List<string> split = new List<string>();
+            string cmdTrim = cmdLine.TrimStart();
+            int firstPos = -1;
+
+            // A quoted program path may contain spaces, so it ends at the closing quote and keeps
+            // both quotes.
+            if (cmdTrim.Length > 0 && cmdTrim[0] == '\"')
+            {
+                // The search starts at 1 so the opening quote is not taken as the closing one.
+                if ((firstPos = cmdTrim.IndexOf('\"', 1)) > 0)
+                {
+                    split.Add(cmdTrim.Substring(0, firstPos + 1));
+                    if (cmdTrim.Length > firstPos + 1)
+                    {
+                        var secStr = cmdTrim.Substring(firstPos + 1);
+                        secStr.TrimStart();
+                        split.Add(secStr);  //最后是字符串，可能带有引号
+                    }
+                }
+                else
+                {
+                    // With no closing quote, the whole line is treated as the program.
+                    split.Add(cmdTrim);
+                }
+            }
+            else if ((firstPos = cmdTrim.IndexOf(' ', 1)) > 0)
+            {
+                // The cut includes the space, so TrimEnd removes it from the program part.
+                split.Add(cmdTrim.Substring(0, firstPos + 1).TrimEnd());
+                if (cmdTrim.Length > firstPos + 1)
+                {
+                    var secStr = cmdTrim.Substring(firstPos + 1);
+                    secStr.TrimStart();
+                    if (secStr.Length > 0)
+                    {
+                        split.Add(secStr);  //最后是字符串，可能带有引号
+                    }
+                }
+            }
+            else if ((firstPos = cmdTrim.IndexOf('\t', 1)) > 0)
+            {
+                split.Add(cmdTrim.Substring(0, firstPos + 1).TrimEnd());
+                if (cmdTrim.Length > firstPos + 1)
+                {
+                    var secStr = cmdTrim.Substring(firstPos + 1);
+                    secStr.TrimStart();
+                    if (secStr.Length > 0)
+                    {
+                        split.Add(secStr);  //最后是字符串，可能带有引号
+                    }
+                }
+            }
+            return split.ToArray();
+        }
+
+        /// <summary>
+        /// Returns the first entry under HKLM\subkey whose DisplayName contains s_SoftName,
+        /// ignoring case. Returns null if the key is missing or nothing matches.
+        /// </summary>
+        static RegistryKey FindUinstallSubkey(string subkey)
+        {
+            RegistryKey foundKey = null;
+            RegistryKey localSubkey = Registry.LocalMachine; //HKEY_LOCAL_MACHINE
+            RegistryKey softWareUnistallSubkey = localSubkey.OpenSubKey(subkey, false);
+            if (softWareUnistallSubkey != null)
+            {
+                string[] names = softWareUnistallSubkey.GetSubKeyNames();
+                foreach (var item in names)
+                {
+                    var valSubkey = softWareUnistallSubkey.OpenSubKey(item);
+                    if (valSubkey != null)
+                    {
+                        try
+                        {
+                            object obj;
+                            if ((obj = valSubkey.GetValue("DisplayName")) != null &&
+                                obj.ToString().ToLower().Contains(s_SoftName.ToLower()))
+                            {
+                                foundKey = valSubkey;
+                                break;
+                            }
+                        }
+                        catch
+                        {
+                            // An entry whose value can't be read is skipped so the rest are still
+                            // searched.
+                            continue;
+                        }
+                    }
+                }
+            }
+
+            return foundKey;
+        }
+
+        static void Main(string[] args)
+        {
+            RegistryKey foundKey = null;
+            //1 找到软件的安装路径
+            //64位系统注册表：HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall
+            //32位系统注册表：HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall
+
+            if (((foundKey = FindUinstallSubkey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall")) != null)
+                || ((foundKey = FindUinstallSubkey(@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall")) != null))
+            {
+                object objValue;
+                //2 找到软件卸载路径
+                if ((objValue = foundKey.GetValue("UninstallString")) != null)
+                {
+                    //3 调用软件卸载程序
+                    var exeArgs = SplitExeArgs(objValue.ToString());
+                    if (exeArgs.Length > 0)
+                    {
+                        ProcessStartInfo startInfo = new ProcessStartInfo(exeArgs[0]);
+                        if (exeArgs.Length > 1)
+                        {
+                            startInfo.Arguments = exeArgs[1];
+                        }
+                        // Without the shell, FileName must name an executable directly.
+                        startInfo.UseShellExecute = false;
+                        Process.Start(startInfo);
+                    }
+                }
+            }
+        }
+    }
+}
