@@ -124,7 +124,7 @@ namespace Uninstall
                     var exeArgs = SplitExeArgs(objValue.ToString());
                     if (exeArgs.Length > 0)
                     {
-                        ProcessStartInfo startInfo = new ProcessStartInfo(exeArgs[0]);
+                        ProcessStartInfo startInfo = new ProcessStartInfo(exeArgs[0].Trim('\"'));
                         if (exeArgs.Length > 1)
                         {
                             startInfo.Arguments = exeArgs[1];
