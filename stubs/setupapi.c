@@ -42,6 +42,10 @@ static char *read_all(const char *path, size_t *len)
         n = fread(data + *len, 1, cap - *len, f);
         *len += n;
     } while (n > 0);
+    if (ferror(f)) {
+        free(data);
+        data = NULL;
+    }
     fclose(f);
     return data;
 }
