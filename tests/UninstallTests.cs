@@ -61,14 +61,16 @@ public class UninstallTests : IDisposable
     }
 
     [Theory]
-    [InlineData(MainKey, "\"{0}\" /S \"/D=a b\"", "with space")]
-    [InlineData(MainKey, "{0} /S /D=dir", "plain")]
-    [InlineData(WowKey, "{0} /S /D=dir", "plain")]
-    public void Main_StartsTheProductsUninstallerWithItsArguments(string uninstallKey, string uninstallString, string folder)
+    [InlineData(MainKey, "\"{0}\" /S \"/D=a b\"", "with space", "/S /D=a b")]
+    [InlineData(MainKey, "{0} /S /D=dir", "plain", "/S /D=dir")]
+    [InlineData(MainKey, "{0} /S /D=dir", "with space", "/S /D=dir")]
+    [InlineData(MainKey, "{0}", "with space", "")]
+    [InlineData(WowKey, "{0} /S /D=dir", "plain", "/S /D=dir")]
+    public void Main_StartsTheProductsUninstallerWithItsArguments(string uninstallKey, string uninstallString, string folder, string arguments)
     {
         Entry(uninstallKey, "The " + SoftName.ToUpper() + " tools", string.Format(uninstallString, Script(folder)));
 
-        Assert.Equal(uninstallString.EndsWith("\"") ? "/S /D=a b" : "/S /D=dir", Run(10000));
+        Assert.Equal(arguments, Run(10000));
     }
 
     [Fact]

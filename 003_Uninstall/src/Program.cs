@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Win32;
 using System.Diagnostics;
+using System.IO;
 
 namespace Uninstall
 {
@@ -14,6 +15,12 @@ namespace Uninstall
             List<string> split = new List<string>();
             string cmdTrim = cmdLine.TrimStart();
             int firstPos = -1;
+
+            // An empty or blank uninstall string names no program.
+            if (cmdTrim.Length == 0)
+            {
+                return split.ToArray();
+            }
 
             // A quoted program path may contain spaces, so it ends at the closing quote and keeps
             // both quotes.
@@ -36,8 +43,18 @@ namespace Uninstall
                     split.Add(cmdTrim);
                 }
             }
-            else if ((firstPos = cmdTrim.IndexOf(' ', 1)) > 0)
+            else if (!File.Exists(cmdTrim) && (firstPos = cmdTrim.IndexOf(' ', 1)) > 0)
             {
+                // An unquoted path may contain spaces, as under a program files folder, so the
+                // program ends at the first space before which a file stands, else at the first space.
+                for (int end = firstPos; end > 0; end = cmdTrim.IndexOf(' ', end + 1))
+                {
+                    if (File.Exists(cmdTrim.Substring(0, end)))
+                    {
+                        firstPos = end;
+                        break;
+                    }
+                }
                 // The cut includes the space, so TrimEnd removes it from the program part.
                 split.Add(cmdTrim.Substring(0, firstPos + 1).TrimEnd());
                 if (cmdTrim.Length > firstPos + 1)
@@ -62,6 +79,11 @@ namespace Uninstall
                         split.Add(secStr);  //最后是字符串，可能带有引号
                     }
                 }
+            }
+            else
+            {
+                // A single token, or a whole line that names a file, is the program alone.
+                split.Add(cmdTrim);
             }
             return split.ToArray();
         }
@@ -99,8 +121,15 @@ namespace Uninstall
                             // searched.
                             continue;
                         }
+                        finally
+                        {
+                            // Only the matching entry is kept open for the caller.
+                            if (foundKey != valSubkey)
+                                valSubkey.Close();
+                        }
                     }
                 }
+                softWareUnistallSubkey.Close();
             }
 
             return foundKey;

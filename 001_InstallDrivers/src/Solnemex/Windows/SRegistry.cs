@@ -166,6 +166,7 @@ namespace Solnemex.Windows
                 ret = true; // We consider main key existing but can be removed in this loop
                 foreach (string skey in skeys)
                 {
+                    RegistryKey parent = key;
                     try
                     {
                         // Each subkey is opened relative to the previous one. A denied access or
@@ -177,12 +178,19 @@ namespace Solnemex.Windows
                         ret = false;
                         break;
                     }
+                    finally
+                    {
+                        // The key opened before is no longer needed. Closing a hive's own key does nothing.
+                        parent.Close();
+                    }
                     if (key == null)
                     {
                         ret = false;
                         break;
                     }
                 }
+                if (ret)
+                    key.Close();
             }
 
             return ret;
