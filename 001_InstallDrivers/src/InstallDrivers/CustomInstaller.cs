@@ -175,7 +175,7 @@ namespace InstallDrivers
             if (sb.Length > 0)
             {
                 // Get the full path (directory and filename) to the install log
-                string full_path = Context.Parameters["assemblypath"];
+                string full_path = Context.Parameters[s_AssemblyPathParam];
 
                 // Modify extension to be .log
                 string install_log = Path.GetFileNameWithoutExtension(full_path) + ".log";
@@ -235,22 +235,22 @@ namespace InstallDrivers
                 inf_path = s_AssemblyDir + Path.DirectorySeparatorChar + inf_path;
             }
 
-            // reqSize receives the destination file name that SetupCopyOEMInf chose in the driver
-            // store. Its capacity is passed as the buffer size.
-            StringBuilder reqSize = new StringBuilder(1024);
+            // destInfFileName receives the destination file name that SetupCopyOEMInf chose in the
+            // driver store. Its capacity is passed as the buffer size.
+            StringBuilder destInfFileName = new StringBuilder(1024);
             int iReqSize = 0;
 
             // Copy file to system
             if (SetupCopyOEMInf(inf_path, null,
                 OemSourceMediaType.SPOST_PATH,
                 OemCopyStyle.SP_COPY_NEWER_ONLY,
-                reqSize, reqSize.Capacity, ref iReqSize, null))
+                destInfFileName, destInfFileName.Capacity, ref iReqSize, null))
             {
-                Log(string.Format("\"{0}\" copied on \"{1}\"", infFile, reqSize), LogFlags.Normal);
+                Log(string.Format("\"{0}\" copied on \"{1}\"", infFile, destInfFileName), LogFlags.Normal);
                 // Saved state is "Success|source|destination" or "Error|source". Anything reading
                 // it back must split on '|' and expect either field count.
                 stateSaver[p_InfParam] = string.Format("{0}|{1}|{2}",
-                    ActionResults.Success, inf_path, reqSize);
+                    ActionResults.Success, inf_path, destInfFileName);
             }
             else
             {
@@ -261,7 +261,8 @@ namespace InstallDrivers
                 sb.Length = (int)FormatMessage(
                     (uint)MessageFormats.FORMAT_MESSAGE_FROM_SYSTEM |
                     (uint)MessageFormats.FORMAT_MESSAGE_IGNORE_INSERTS,
-                    IntPtr.Zero, (uint)Marshal.GetLastWin32Error(), 1024, sb,
+                    IntPtr.Zero, (uint)Marshal.GetLastWin32Error(),
+                    (uint)MessageFormats.FORMAT_MESSAGE_LANGUAGE_USER, sb,
                     (uint)sb.Capacity, IntPtr.Zero);
                 Log(sb.ToString());
                 stateSaver[p_InfParam] = string.Format("{0}|{1}",
