@@ -92,17 +92,16 @@ namespace Uninstall
         /// Returns the first entry under HKLM\subkey whose DisplayName contains s_SoftName,
         /// ignoring case. Returns null if the key is missing or nothing matches.
         /// </summary>
-        static RegistryKey FindUinstallSubkey(string subkey)
+        static RegistryKey FindUninstallSubkey(string subkey)
         {
             RegistryKey foundKey = null;
-            RegistryKey localSubkey = Registry.LocalMachine; //HKEY_LOCAL_MACHINE
-            RegistryKey softWareUnistallSubkey = localSubkey.OpenSubKey(subkey, false);
-            if (softWareUnistallSubkey != null)
+            RegistryKey softwareUninstallSubkey = Registry.LocalMachine.OpenSubKey(subkey, false);
+            if (softwareUninstallSubkey != null)
             {
-                string[] names = softWareUnistallSubkey.GetSubKeyNames();
+                string[] names = softwareUninstallSubkey.GetSubKeyNames();
                 foreach (var item in names)
                 {
-                    var valSubkey = softWareUnistallSubkey.OpenSubKey(item);
+                    var valSubkey = softwareUninstallSubkey.OpenSubKey(item);
                     if (valSubkey != null)
                     {
                         try
@@ -129,7 +128,7 @@ namespace Uninstall
                         }
                     }
                 }
-                softWareUnistallSubkey.Close();
+                softwareUninstallSubkey.Close();
             }
 
             return foundKey;
@@ -142,8 +141,8 @@ namespace Uninstall
             //64位系统注册表：HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall
             //32位系统注册表：HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall
 
-            if (((foundKey = FindUinstallSubkey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall")) != null)
-                || ((foundKey = FindUinstallSubkey(@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall")) != null))
+            if (((foundKey = FindUninstallSubkey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall")) != null)
+                || ((foundKey = FindUninstallSubkey(@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall")) != null))
             {
                 object objValue;
                 //2 找到软件卸载路径
